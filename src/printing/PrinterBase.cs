@@ -37,6 +37,16 @@ namespace TELNOVO.PaymentTransactionEngine
         }
 
         // ***************************************************************************************
+        protected string GetResponseText(TagsObject tagsObj, TagsObject.Element responseText)
+        {
+            // *** THE RESPONSE TEXT FOR THIS PRINTOUT, ELSE THE HOST'S ***
+            if (tagsObj.GetStringValue(responseText).Length > 0)
+                return tagsObj.GetStringValue(responseText);
+
+            return tagsObj.GetStringValue(TagsObject.Element.HostResponseText);
+        }
+
+        // ***************************************************************************************
         protected string GetResultText(TagsObject tagsObj)
         {
             switch ((CTransTxnStatus)tagsObj.GetIntValue(TagsObject.Element.StatusCode))

@@ -36,11 +36,7 @@ namespace TELNOVO.PaymentTransactionEngine
 
             receipt.AppendLine(GetResultText(tagsObj));
 
-            // *** THE RESPONSE TEXT FOR THIS COPY, ELSE THE HOST'S ***
-            string responseText = tagsObj.GetStringValue(merchantCopy ? TagsObject.Element.MerchantResponseText : TagsObject.Element.CardholderResponseText);
-            if (responseText.Length == 0)
-                responseText = tagsObj.GetStringValue(TagsObject.Element.HostResponseText);
-
+            string responseText = GetResponseText(tagsObj, merchantCopy ? TagsObject.Element.MerchantResponseText : TagsObject.Element.CardholderResponseText);
             if (responseText.Length > 0)
                 receipt.AppendLine(responseText);
 

@@ -20,10 +20,7 @@ namespace TELNOVO.PaymentTransactionEngine
             report.AppendLine(GetText(Message.ReceiptMessageID.SSettlement));
             report.AppendLine(GetResultText(tagsObj));
 
-            string responseText = tagsObj.GetStringValue(TagsObject.Element.OperatorResponseText);
-            if (responseText.Length == 0)
-                responseText = tagsObj.GetStringValue(TagsObject.Element.HostResponseText);
-
+            string responseText = GetResponseText(tagsObj, TagsObject.Element.OperatorResponseText);
             if (responseText.Length > 0)
                 report.AppendLine(responseText);
 
