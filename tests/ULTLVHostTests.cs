@@ -84,12 +84,13 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV.Tests
 
         // ***************************************************************************************
         [Fact]
-        public void SimulatedHostTimeOutIsReversedOnANewConnection()
+        public void SimulatedHostTimeOutIsReversedOnANewConnectionAndTheNextSaleIsNoReversal()
         {
-            using (TestHost testHost = new TestHost(TestHost.Answer("0210", "C10101"), ReversalAnswered))
+            using (TestHost testHost = new TestHost(TestHost.Answer("0210", "C10101"), ReversalAnswered, Approved))
             {
                 TagsObject tagsObj = NewTags(PTxCore.TxnType.Sale);
-                Assert.True(NewHost(testHost.Port, tagsObj).Transaction());
+                IHost hostObj = NewHost(testHost.Port, tagsObj);
+                Assert.True(hostObj.Transaction());
 
                 Assert.Equal(2, testHost.Requests.Count);
                 Assert.StartsWith("0420", testHost.Requests[1]);
@@ -97,6 +98,9 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV.Tests
                 string reversalText = Message.GetReceiptText(Message.ReceiptMessageID.STransactionReversal, PTxCore.Language.English);
                 Assert.Equal(reversalText, tagsObj.GetStringValue(HostResponseText));
                 Assert.Equal(reversalText, tagsObj.GetStringValue(CardholderResponseText));
+
+                Assert.True(hostObj.Transaction());
+                Assert.StartsWith("0200", testHost.Requests[2]);
             }
         }
 
@@ -116,15 +120,21 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV.Tests
 
         // ***************************************************************************************
         [Fact]
-        public void SettlementThrowsForNoTransactionsAndForTheAdminClass()
+        public void SettlementSendsA0500WithoutAnAmountTagAndItsAnswerApproves()
         {
-            IHost hostObj = NewHost(TestHost.ClosedPort(), NewTags(PTxCore.TxnType.Settlement));
+            using (TestHost testHost = new TestHost(TestHost.Answer("0510", TestHost.Tlv("8A", "000"))))
+            {
+                TagsObject tagsObj = new TagsObject();
+                IHost hostObj = NewHost(testHost.Port, tagsObj);
 
-            PTxCoreException exObj = Assert.Throws<PTxCoreException>(() => hostObj.Settlement(new List<TxnRecord>()));
-            Assert.Equal(Message.GetOperatorText(Message.OperatorMessageID.ErrorSettleNoTransactions), exObj.Message);
+                PTxCoreException exObj = Assert.Throws<PTxCoreException>(() => hostObj.Settlement(new List<TxnRecord>()));
+                Assert.Equal(Message.GetOperatorText(Message.OperatorMessageID.ErrorSettleNoTransactions), exObj.Message);
 
-            exObj = Assert.Throws<PTxCoreException>(() => hostObj.Settlement(new List<TxnRecord>() { new TxnRecord() }));
-            Assert.StartsWith(Message.GetOperatorText(Message.OperatorMessageID.ErrorSettlement), exObj.Message);
+                Assert.True(hostObj.Settlement(new List<TxnRecord>() { new TxnRecord() }));
+                Assert.StartsWith("0500", testHost.Requests[0]);
+                Assert.Contains("9F0206000000000000", testHost.Requests[0]);
+                Assert.Equal((int)CTransTxnStatus.HostApproved, tagsObj.GetIntValue(StatusCode));
+            }
         }
 
         // ***************************************************************************************

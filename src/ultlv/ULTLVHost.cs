@@ -173,6 +173,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV
             // *** POPULATE awith data from the TagsObject ***
             _transactionClass = (PTxCore.TxnClass)_tagsObj.GetIntValue(TagsObject.Element.TransactionClass);
             _transactionType = (PTxCore.TxnType)_tagsObj.GetIntValue(TagsObject.Element.TransactionType);
+            _reversalType = PTxCore.ReversalType.None;
             _tagsObj.SetIntValue(TagsObject.Element.StatusCode, (int)CTransTxnStatus.Pending);
 
             try
@@ -282,6 +283,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV
             // *** POPULATE ARGS FROM TagsObject ***
             _transactionClass = PTxCore.TxnClass.Admin;
             _transactionType = PTxCore.TxnType.Settlement;
+            _reversalType = PTxCore.ReversalType.None;
 
             // *** FORCE TXN ENGINE TO CALL BACK HERE IN CASE OF COMMS FAILURES ***
             _tagsObj.SetIntValue(TagsObject.Element.StatusCode, (int)CTransTxnStatus.Pending);
@@ -405,6 +407,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV
             {
                 case PTxCore.TxnClass.Online:
                 case PTxCore.TxnClass.Advice:
+                case PTxCore.TxnClass.Admin:
                     return Pack();
 
                 default:
@@ -449,6 +452,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV
                 // *** TXN SUCCESS AS AN AUTH OR REGISTER OR WHATEVER
                 case "0110":
                 case "0210":
+                case "0510":
                     if ((iso8583RCH.Length > 0) && (iso8583RCM.Length == 0))
                     {
                         if (iso8583RCH == "000")
@@ -547,6 +551,10 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV
                         hostRequest.AddRange(BelneRex.StringToHexArray("0600"));
                         break;
 
+                    case PTxCore.TxnType.Settlement:
+                        hostRequest.AddRange(BelneRex.StringToHexArray("0500"));
+                        break;
+
                     default:
                         throw SetError(PTxCore.TxnStatus.HostProtocolError, new PTxCoreException(Message.GetOperatorText(Message.OperatorMessageID.ErrorUnsupportedTxnType) + ": " + _transactionType.ToDescription()));
                 }
@@ -573,6 +581,8 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV
             int amount = _tagsObj.GetIntValue(TagsObject.Element.AmountAuthorised);
             if (amount < 0)
                 amount = _tagsObj.GetIntValue(TagsObject.Element.AmountTransaction);
+            if (amount < 0)
+                amount = 0;
 
             hostRequest.AddRange(PackHexTag((int)TagsObject.Element.AmountAuthorised, string.Format("{0:000000000000}", amount), TagsObject.Element.AmountAuthorised.TagLabel()));       // TAG 9F02
             hostRequest.AddRange(PackHexTag(TagsObject.Element.AmountOther));                        // TAG 9F03
