@@ -42,7 +42,7 @@ namespace TELNOVO.PaymentTransactionEngine.Example
             using (IHost hostObj = new ULTLVHost(configObj, tagsObj, new PINPadStub()))
             {
                 hostObj.HostEventLog += (sender, e) => Console.WriteLine("log    " + e.Text);
-                hostObj.HostTraceEvent += (sender, e) => Console.WriteLine("trace  " + ((e.Data != null) ? BelneRex.HexArrayToString(e.Data, 0, e.Length) : e.Text));
+                hostObj.HostTraceEvent += (sender, e) => Console.WriteLine("trace  " + ((e.Data != null) ? HexConverter.HexArrayToString(e.Data, 0, e.Length) : e.Text));
                 hostObj.PrinterEvent += (sender, e) => Console.Write(e.Text);
 
                 hostObj.Open();

@@ -523,7 +523,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV
             // ***********************************************************
             if (_reversalType != PTxCore.ReversalType.None)
             {
-                hostRequest.AddRange(BelneRex.StringToHexArray("0420"));
+                hostRequest.AddRange(HexConverter.StringToHexArray("0420"));
             }
             else
             {
@@ -531,28 +531,28 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV
                 {
                     case PTxCore.TxnType.Sale:
                         if (_tagsObj.GetIntValue(TagsObject.Element.AddProduct) == 4)
-                            hostRequest.AddRange(BelneRex.StringToHexArray("0600"));
+                            hostRequest.AddRange(HexConverter.StringToHexArray("0600"));
                         else
-                            hostRequest.AddRange(BelneRex.StringToHexArray("0200"));
+                            hostRequest.AddRange(HexConverter.StringToHexArray("0200"));
 
                         TriggerEventLog(EventLogArgs.Level.Debug, "Message Type ID: 0200");
                         break;
 
                     case PTxCore.TxnType.Refund:
                     case PTxCore.TxnType.Authorization:
-                        hostRequest.AddRange(BelneRex.StringToHexArray("0420"));
+                        hostRequest.AddRange(HexConverter.StringToHexArray("0420"));
                         break;
 
                     case PTxCore.TxnType.BalanceEnquiry:
-                        hostRequest.AddRange(BelneRex.StringToHexArray("0100"));
+                        hostRequest.AddRange(HexConverter.StringToHexArray("0100"));
                         break;
 
                     case PTxCore.TxnType.VoucherSale:
-                        hostRequest.AddRange(BelneRex.StringToHexArray("0600"));
+                        hostRequest.AddRange(HexConverter.StringToHexArray("0600"));
                         break;
 
                     case PTxCore.TxnType.Settlement:
-                        hostRequest.AddRange(BelneRex.StringToHexArray("0500"));
+                        hostRequest.AddRange(HexConverter.StringToHexArray("0500"));
                         break;
 
                     default:
@@ -677,7 +677,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV
             int size = tagValue.Length / 2;
             tagArray.Add((byte)size);
 
-            tagArray.AddRange(BelneRex.StringToHexArray(tagValue));
+            tagArray.AddRange(HexConverter.StringToHexArray(tagValue));
 
             // *** EVENTLOG TAGS FOR TROUBLESHOOTING ***
             if (tag == TagsObject.Element.Track1)
@@ -721,7 +721,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV
             int size = tagValue.Length / 2;
             tagArray.Add((byte)size);
 
-            tagArray.AddRange(BelneRex.StringToHexArray(tagValue));
+            tagArray.AddRange(HexConverter.StringToHexArray(tagValue));
             TriggerEventLog(EventLogArgs.Level.Debug, string.Format("tag{0:X} {1}: {2}", tag, tagDescription, tagValue));
 
             return tagArray.ToArray();
@@ -735,7 +735,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV
                 throw new PTxCoreException(Message.GetOperatorText(Message.OperatorMessageID.ErrorHostResponse));
 
             // *** READ TID ***
-            messageTypeId = BelneRex.HexArrayToString(hostResponse, 0, 2);
+            messageTypeId = HexConverter.HexArrayToString(hostResponse, 0, 2);
             TriggerEventLog(EventLogArgs.Level.Debug, "Message Type ID: " + messageTypeId);
 
             // *** COMPARE LENGTH ***
@@ -781,7 +781,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV
             if (tagList.ContainsKey(0xc1) && (tagList[0xc1].Length > 0))
             {
                 byte[] hostTransactionResultTag = tagList[0xc1];
-                string hostTransactionResultValue = BelneRex.HexArrayToString(hostTransactionResultTag);
+                string hostTransactionResultValue = HexConverter.HexArrayToString(hostTransactionResultTag);
 
                 if (hostTransactionResultValue == "01")
                 {
@@ -804,7 +804,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV
                 {
                     // *** TEMPLATES ***
                     case 0xe5:
-                        tagValue = BelneRex.HexArrayToString(kvp.Value);
+                        tagValue = HexConverter.HexArrayToString(kvp.Value);
                         TriggerEventLog(EventLogArgs.Level.Debug, string.Format("tag{0:X}: {1}", kvp.Key, tagValue));
 
                         i = ParseTagList(kvp.Value, 0, kvp.Value.Length);
@@ -842,13 +842,13 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV
                     default:
                         if (Enum.IsDefined(typeof(TagsObject.Element), kvp.Key))
                         {
-                            tagValue = BelneRex.HexArrayToString(kvp.Value);
+                            tagValue = HexConverter.HexArrayToString(kvp.Value);
                             _tagsObj.SetStringValue((TagsObject.Element)kvp.Key, tagValue);
                             TriggerEventLog(EventLogArgs.Level.Debug, ((TagsObject.Element)kvp.Key).TagLabel() + tagValue);
                         }
                         else
                         {
-                            tagValue = BelneRex.HexArrayToString(kvp.Value);
+                            tagValue = HexConverter.HexArrayToString(kvp.Value);
                             TriggerEventLog(EventLogArgs.Level.Debug, string.Format("tag{0:X}: {1}", kvp.Key, tagValue));
                         }
 

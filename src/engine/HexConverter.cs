@@ -5,7 +5,7 @@ namespace TELNOVO.PaymentTransactionEngine
     // ***************************************************************************************
     // *** HEX CONVERSIONS | upper-case hex, two characters a byte
     // ***************************************************************************************
-    public static class BelneRex
+    public static class HexConverter
     {
         // ***************************************************************************************
         public static string HexArrayToString(byte[] hexArray)
