@@ -563,8 +563,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV
             // ***********************************************************
             // *** 2B Message Length (set once all tags are packed)
             // ***********************************************************
-            byte[] ascii02 = System.Text.Encoding.GetEncoding("ASCII").GetBytes("##");
-            hostRequest.AddRange(ascii02);
+            hostRequest.AddRange(System.Text.Encoding.GetEncoding("ASCII").GetBytes("##"));
 
             hostRequest.AddRange(PackHexTag(TagsObject.Element.Track2));                             // TAG 57
             hostRequest.AddRange(PackHexTag(TagsObject.Element.Pan));                                // TAG 5A
@@ -651,11 +650,11 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV
             if (string.IsNullOrEmpty(tagValue))
                 return (new byte[0]);
 
-            if (((int)tag == (int)TagsObject.Element.TransactionCurrencyCode) || ((int)tag == (int)TagsObject.Element.CountryCode))
+            if ((tag == TagsObject.Element.TransactionCurrencyCode) || (tag == TagsObject.Element.CountryCode))
                 tagValue = tagValue.PadLeft(4, '0');
             else if (tag == TagsObject.Element.Track2)
                 tagValue = tagValue.Replace(";", "").Replace("?", "").Replace("=", "D");
-            else if ((int)tag == (int)TagsObject.Element.AmountAuthorised || (int)tag == (int)TagsObject.Element.AmountOther)
+            else if (tag == TagsObject.Element.AmountAuthorised || tag == TagsObject.Element.AmountOther)
                 tagValue = tagValue.PadLeft(12, '0');
 
             if ((tagValue.Length % 2) == 1)
