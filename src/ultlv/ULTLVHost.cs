@@ -867,9 +867,9 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.ULTLV
         }
 
         // ***************************************************************************************
-        private byte[] RemoveProtocol(byte[] hostRequest)
+        private byte[] RemoveProtocol(byte[] hostResponse)
         {
-            return hostRequest;
+            return hostResponse;
         }
 
         // ***************************************************************************************
